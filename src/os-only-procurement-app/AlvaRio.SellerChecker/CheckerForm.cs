@@ -91,6 +91,7 @@ namespace AlvaRio.SellerChecker
             grid.AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.AllCells;
             grid.DefaultCellStyle.WrapMode = DataGridViewTriState.True;
             grid.DefaultCellStyle.Padding = new Padding(5);
+            grid.RowTemplate.MinimumHeight = 32;
             grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(222, 235, 252);
             grid.DefaultCellStyle.SelectionForeColor = Color.Black;
             grid.ColumnHeadersDefaultCellStyle.Font = new Font(Font, FontStyle.Bold);

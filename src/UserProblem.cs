@@ -1,0 +1,9 @@
+using System;
+
+namespace AlvaRio.SellerChecker
+{
+    internal sealed class UserProblem : Exception
+    {
+        internal UserProblem(string message) : base(message) { }
+    }
+}

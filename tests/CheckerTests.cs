@@ -1,8 +1,12 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Web.Script.Serialization;
+using AlvaRio.FormServer;
 using Xunit;
 
 namespace AlvaRio.SellerChecker.Tests
@@ -31,6 +35,31 @@ namespace AlvaRio.SellerChecker.Tests
             Assert.Contains("13.9 inches", result.Fields["display_details"]);
             Assert.Equal("88.49", result.Fields["battery_health_percent"]);
             Assert.DoesNotContain(result.Fields.Values, value => value.Contains("SanDisk") || value.Contains("DisplayLink"));
+        }
+
+        [Fact]
+        public void SendDeliversOnceAndReportsTheFormsRefusals()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var route = new UploadRoute(port, new[] { "ABCDEFGH" });
+            route.Start();
+            try
+            {
+                Environment.SetEnvironmentVariable("ALVARIO_CHECKER_ENDPOINT", "http://127.0.0.1:" + port + UploadRoute.Path);
+                var fields = DemoData.Result().Fields;
+                var first = new UploadEnvelope("abcd-efgh", fields, DateTime.UtcNow);
+                UploadClient.Send(first, CancellationToken.None);
+                Assert.Equal("DEMO Latitude 5420", route.Stored["ABCDEFGH"]["model"]);
+                UploadClient.Send(first, CancellationToken.None);
+                var conflict = Assert.Throws<UserProblem>(() => UploadClient.Send(new UploadEnvelope("ABCDEFGH", fields, DateTime.UtcNow), CancellationToken.None));
+                Assert.Contains("already received different details", conflict.Message);
+                var unknown = Assert.Throws<UserProblem>(() => UploadClient.Send(new UploadEnvelope("JKLMNPQR", fields, DateTime.UtcNow), CancellationToken.None));
+                Assert.Contains("may have expired or be incorrect", unknown.Message);
+            }
+            finally { route.Stop(); }
         }
 
         private static Dictionary<string, string> Demo(string key, string value)

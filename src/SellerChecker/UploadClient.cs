@@ -18,7 +18,7 @@ namespace AlvaRio.SellerChecker
         internal static void Send(UploadEnvelope envelope, CancellationToken token)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            var request = (HttpWebRequest)WebRequest.Create(Endpoint);
+            var request = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("ALVARIO_CHECKER_ENDPOINT") ?? Endpoint);
             request.Method = "POST";
             request.ContentType = "application/json; charset=utf-8";
             request.Accept = "application/json";

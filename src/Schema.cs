@@ -54,7 +54,7 @@ namespace AlvaRio.SellerChecker
         internal static string Clean(string value, int limit)
         {
             var text = new StringBuilder();
-            foreach (var c in (value ?? "").Trim())
+            foreach (var c in value ?? "")
                 if (!char.IsControl(c) || c == '\n' || c == '\r') text.Append(c);
             var clean = text.ToString().Trim();
             return clean.Length > limit ? clean.Substring(0, limit).Trim() : clean;

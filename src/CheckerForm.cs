@@ -243,7 +243,7 @@ namespace AlvaRio.SellerChecker
             consent.Checked = false;
             status.ForeColor = Color.FromArgb(29, 40, 65);
             SetBusy(true);
-            current = new CancellationTokenSource(45000);
+            current = new CancellationTokenSource(HardwareCollector.TotalTimeoutMs);
             var token = current.Token;
             var thisOperation = ++operationVersion;
             try
@@ -260,7 +260,7 @@ namespace AlvaRio.SellerChecker
                     IProgress<string> progress = new Progress<string>(text => { if (!IsDisposed && busy && operationVersion == thisOperation) status.Text = text; });
                     var collector = new HardwareCollector(new WindowsHardwareSource());
                     var work = Task.Run(() => collector.Collect(token, text => progress.Report(text)), token);
-                    result = await TaskBounds.Within(work, 45000, token);
+                    result = await TaskBounds.Within(work, HardwareCollector.TotalTimeoutMs, token);
                 }
                 if (IsDisposed) return;
                 Populate(result.Fields);
@@ -305,13 +305,13 @@ namespace AlvaRio.SellerChecker
                 SetBusy(true);
                 status.ForeColor = Color.FromArgb(29, 40, 65);
                 status.Text = demo ? "DEMO: simulating delivery. No connection is made…" : "Sending only your reviewed details to AlvaRio…";
-                current = new CancellationTokenSource(30000);
+                current = new CancellationTokenSource(UploadClient.TotalTimeoutMs);
                 var token = current.Token;
                 if (demo) await Task.Delay(450, token);
                 else
                 {
                     var frozenEnvelope = pending;
-                    await TaskBounds.Within(Task.Run(() => { UploadClient.Send(frozenEnvelope, token); return true; }, token), 30000, token);
+                    await TaskBounds.Within(Task.Run(() => { UploadClient.Send(frozenEnvelope, token); return true; }, token), UploadClient.TotalTimeoutMs, token);
                 }
                 if (IsDisposed) return;
                 delivered = true;

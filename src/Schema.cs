@@ -38,7 +38,7 @@ namespace AlvaRio.SellerChecker
             new Field("battery_condition", "Battery condition", "Anything you know about the battery, such as how long it lasts.", 300)
         };
 
-        private const string CodeAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+        internal const string CodeAlphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
         private static readonly Regex Unknown = new Regex("^(not sure|unsure|unknown|don'?t know|do not know|n/?a|\\?+|-+)[.!]?$", RegexOptions.IgnoreCase);
         private static readonly Regex Capacity = new Regex("^[0-9]+(\\.[0-9]{1,2})?$");
         private static readonly Regex Cycles = new Regex("^[0-9]{1,5}$");
